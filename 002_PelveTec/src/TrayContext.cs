@@ -89,7 +89,7 @@ public sealed class TrayContext : ApplicationContext
 
         var api = new AgentApiClient(_settings.ApiUrl, null, "pelvetec/" + AgentVersion.Current) { Token = _settings.Token };
         var processor = new JobProcessor(api, _settings, new WinFormsInteraction(_ui),
-            onSettingsChanged: s => _store.Save(s));
+            save: s => _store.Save(s));
         var runner = new AgentRunner(api, processor, Environment.OSVersion.VersionString, 25);
         // Runner events fire on the background task. Each is marshalled onto the UI thread before
         // it touches the tray or menu.
@@ -120,7 +120,7 @@ public sealed class TrayContext : ApplicationContext
             case AgentStatus.Connecting:
                 SetStatus("Łączenie…");
                 break;
-            case AgentStatus.Unpaired:
+            case AgentStatus.Revoked:
                 SetStatus("Odłączony w Welvefen: połącz ponownie");
                 // The service has dropped this computer, so the local token is cleared and saved
                 // too. Otherwise the next start would reconnect with it.
@@ -128,7 +128,7 @@ public sealed class TrayContext : ApplicationContext
                 _tray.ShowBalloonTip(5000, "PelveTec",
                     "Ten program został odłączony w Welvefen. Połącz go ponownie kodem.", ToolTipIcon.Warning);
                 break;
-            case AgentStatus.ProtocolVersion:
+            case AgentStatus.UpdateRequired:
                 SetStatus("Wymagana aktualizacja programu");
                 _tray.ShowBalloonTip(8000, "PelveTec",
                     "Ta wersja jest za stara do podpisywania. Pobierz nową wersję w Welvefen (Deklaracje i JPK).",

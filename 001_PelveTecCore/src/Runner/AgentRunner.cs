@@ -282,7 +282,7 @@ namespace PelveTec.Core.Runner
             _ui.ShowResult(summary, result);
             // Only the exact status "failed" counts as failure; any other value, such as a partial
             // result, is reported as completed.
-            return result.Status == "failed" ? JobOutcome.Failed : JobOutcome.Completed;
+            return result.Status == "failed" ? JobOutcome.Failed : JobOutcome.Done;
         }
 
         private static bool ShaMatches(byte[] bytes, string expectedBase64)
