@@ -34,7 +34,7 @@ public sealed class SignForm : Form
         sb.AppendLine();
         sb.AppendLine(summary.SendAfter ? "Po podpisie dokumenty zostaną wysłane do bramki." : "Po podpisie dokumenty nie zostaną wysłane.");
         if (summary.RequestedBy is not null) sb.AppendLine("Zlecił: " + summary.RequestedBy);
-        var details = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Text = sb.ToString() };
+        var details = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, TabStop = false, ScrollBars = ScrollBars.Vertical, Text = sb.ToString() };
 
         _certificates.Items.AddRange(choices.ToArray<object>());
         var preferred = choices.FirstOrDefault(c => c.Thumbprint == preferredThumbprint) ?? choices.FirstOrDefault();
