@@ -72,9 +72,8 @@ public sealed class WinFormsInteraction : IUserInteraction
             {
                 // Falls back to the raw submission id when the summary has no matching item.
                 var label = summary.Items.FirstOrDefault(s => s.SubmissionId == item.SubmissionId)?.Label ?? item.SubmissionId;
-                // Every state other than "failed" gets the check mark, including states not
-                // counted in ok.
-                sb.AppendLine((item.State == "failed" ? "✘  " : "✔  ") + label + (item.Error is null ? "" : ": " + item.Error));
+                // Only the states counted in ok get the check mark.
+                sb.AppendLine((item.State == "signed" || item.State == "sent" ? "✔  " : "✘  ") + label + (item.Error is null ? "" : ": " + item.Error));
             }
             if (summary.SendAfter && ok > 0)
                 sb.AppendLine().Append("Wysyłka do bramki trwa. Wynik zobaczysz w Welvefen (Deklaracje i JPK, e-Deklaracje).");

@@ -105,6 +105,11 @@ namespace PelveTec.Tests
                 store.Save(Paired());
                 Assert.True(store.Load().IsPaired);
 
+                var otherProfile = Paired();
+                otherProfile.TokenProtected = Convert.ToBase64String(new byte[48]);
+                store.Save(otherProfile);
+                Assert.False(store.Load().IsPaired);
+
                 File.WriteAllText(Path.Combine(dir, "settings.json"), "{ to nie jest JSON");
                 var settings = store.Load();
 

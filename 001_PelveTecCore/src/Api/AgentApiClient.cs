@@ -122,9 +122,9 @@ namespace PelveTec.Core.Api
                     }
                 }
             }
-            catch (JsonException) { }
-            // Bodies that are not JSON or lack "error" map to code "http_<status>", e.g.
-            // "http_502".
+            catch (Exception ex) when (ex is JsonException || ex is InvalidOperationException) { }
+            // Bodies that are not JSON, lack "error" or shape it otherwise map to code
+            // "http_<status>", e.g. "http_502".
             return new ApiException(status, "http_" + status, "Serwer Welvefen odpowiedział błędem " + status);
         }
 

@@ -107,6 +107,10 @@ namespace PelveTec.Core.Storage
             {
                 settings = new AgentSettings();
             }
+            // Secrets that no longer decrypt (another user profile, a damaged value) leave the
+            // agent unpaired too.
+            try { if (settings.IsPaired) { _ = settings.Token; _ = settings.SigningKey; } }
+            catch (Exception ex) when (ex is CryptographicException || ex is FormatException) { settings.ClearPairing(); }
 
             // Zmienne środowiskowe nadpisują zapisany adres.
             var api = Environment.GetEnvironmentVariable("WELVEFEN_API_URL");
