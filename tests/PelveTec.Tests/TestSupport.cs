@@ -15,6 +15,9 @@ using PelveTec.Core.Runner;
 using PelveTec.Core.Signing;
 using PelveTec.Core.Storage;
 
+// Mono makes the DPAPI key on first use; classes run in parallel would each make their own.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PelveTec.Tests
 {
     /// <summary>The server's place: answers by path and keeps every request with its body.</summary>
