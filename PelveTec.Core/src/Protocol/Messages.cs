@@ -147,7 +147,7 @@ namespace PelveTec.Core.Protocol
     public sealed class FailRequest
     {
         /// <summary>user_cancelled | no_certificate | pin_failed | error</summary>
-        public string Code { get; set; } = "error";
+        public string Code { get; set; } = FailCodes.Error;
         public string? Message { get; set; }
     }
 }

@@ -167,7 +167,7 @@ namespace PelveTec.Core.Runner
             {
                 _ui.ShowError("Zadanie odrzucone",
                     "Nie udało się potwierdzić, że zadanie pochodzi z Welvefen. Podpis nie został wykonany.");
-                await TryFailAsync(job.Id, "error", "Agent odrzucił zadanie: niezgodny podpis zadania.");
+                await TryFailAsync(job.Id, FailCodes.Error, "Agent odrzucił zadanie: niezgodny podpis zadania.");
                 return JobOutcome.Rejected;
             }
 
@@ -188,7 +188,7 @@ namespace PelveTec.Core.Runner
             {
                 _ui.ShowError("Brak certyfikatu",
                     "Nie znaleziono certyfikatu z kluczem do podpisu. Włóż kartę lub token albo zaloguj się do podpisu w chmurze i spróbuj ponownie.");
-                await TryFailAsync(job.Id, "no_certificate");
+                await TryFailAsync(job.Id, FailCodes.NoCertificate);
                 return JobOutcome.Failed;
             }
 
@@ -197,7 +197,7 @@ namespace PelveTec.Core.Runner
             var chosen = _ui.ChooseCertificate(summary, certificates, _settings.LastThumbprint);
             if (chosen == null)
             {
-                await TryFailAsync(job.Id, "user_cancelled");
+                await TryFailAsync(job.Id, FailCodes.UserCancelled);
                 return JobOutcome.Cancelled;
             }
 
@@ -219,7 +219,7 @@ namespace PelveTec.Core.Runner
             // 5) Ostrzeżenia serwera — użytkownik musi je potwierdzić.
             if (begin.Warnings.Count > 0 && !_ui.ConfirmWarnings(summary, begin))
             {
-                await TryFailAsync(job.Id, "user_cancelled", "Anulowano po ostrzeżeniach.");
+                await TryFailAsync(job.Id, FailCodes.UserCancelled, "Anulowano po ostrzeżeniach.");
                 return JobOutcome.Cancelled;
             }
 
@@ -237,7 +237,7 @@ namespace PelveTec.Core.Runner
                 {
                     _ui.ShowError("Podpis wstrzymany",
                         "Dane do podpisu nie zgadzają się ze skrótem podanym przez serwer. Nic nie podpisano.");
-                    await TryFailAsync(job.Id, "error", "Niezgodny skrót danych do podpisu.");
+                    await TryFailAsync(job.Id, FailCodes.Error, "Niezgodny skrót danych do podpisu.");
                     return JobOutcome.Failed;
                 }
 
@@ -252,13 +252,13 @@ namespace PelveTec.Core.Runner
                 }
                 catch (Signing.SigningCancelledException)
                 {
-                    await TryFailAsync(job.Id, "user_cancelled");
+                    await TryFailAsync(job.Id, FailCodes.UserCancelled);
                     return JobOutcome.Cancelled;
                 }
                 catch (Signing.SigningFailedException ex)
                 {
                     _ui.ShowError("Podpis nie powiódł się", ex.Message);
-                    await TryFailAsync(job.Id, "pin_failed", ex.Message);
+                    await TryFailAsync(job.Id, FailCodes.PinFailed, ex.Message);
                     return JobOutcome.Failed;
                 }
             }
