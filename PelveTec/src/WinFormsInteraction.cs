@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using PelveTec.Core.Protocol;
@@ -46,7 +47,7 @@ public sealed class WinFormsInteraction : IUserInteraction
     public bool ConfirmWarnings(SignJobSummary summary, BeginResponse begin) =>
         OnUi(() =>
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine("Welvefen zwraca uwagę na:");
             sb.AppendLine();
             foreach (var w in begin.Warnings) sb.AppendLine("•  " + w);
@@ -60,7 +61,7 @@ public sealed class WinFormsInteraction : IUserInteraction
     public void ShowResult(SignJobSummary summary, CompleteResponse result) =>
         OnUi(() =>
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             // Both "signed" and "sent" count as success. If Items is empty, ok equals the count (0
             // = 0), so the all-signed wording and the information icon are shown.
             var ok = result.Items.Count(i => i.State == "signed" || i.State == "sent");

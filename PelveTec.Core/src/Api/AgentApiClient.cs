@@ -63,9 +63,9 @@ namespace PelveTec.Core.Api
             {
                 if (auth)
                 {
-                    if (string.IsNullOrEmpty(this.Token))
+                    if (string.IsNullOrEmpty(Token))
                         throw new ApiException(401, "unauthorized", "Program nie jest sparowany z Welvefen");
-                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", this.Token);
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
                 }
                 if (body != null)
                     request.Content = new StringContent(Json.Serialize(body), Encoding.UTF8, "application/json");

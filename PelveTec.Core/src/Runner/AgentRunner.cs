@@ -1,8 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using PelveTec.Core.Api;
 using PelveTec.Core.Protocol;
+using PelveTec.Core.Signing;
+using PelveTec.Core.Storage;
 
 namespace PelveTec.Core.Runner
 {
@@ -130,26 +136,26 @@ namespace PelveTec.Core.Runner
     public sealed class JobProcessor
     {
         private readonly AgentApiClient _api;
-        private readonly Storage.AgentSettings _settings;
+        private readonly AgentSettings _settings;
         private readonly IUserInteraction _ui;
-        private readonly System.Func<System.Collections.Generic.IReadOnlyList<Signing.CertificateChoice>> _certificates;
-        private readonly System.Func<System.Security.Cryptography.X509Certificates.X509Certificate2, byte[], byte[]> _sign;
-        private readonly System.Func<DateTimeOffset> _clock;
-        private readonly System.Action<Storage.AgentSettings> _save;
+        private readonly Func<IReadOnlyList<CertificateChoice>> _certificates;
+        private readonly Func<X509Certificate2, byte[], byte[]> _sign;
+        private readonly Func<DateTimeOffset> _clock;
+        private readonly Action<AgentSettings> _save;
 
-        public JobProcessor(AgentApiClient api, Storage.AgentSettings settings, IUserInteraction ui,
-            System.Func<System.Collections.Generic.IReadOnlyList<Signing.CertificateChoice>>? certificates = null,
-            System.Func<System.Security.Cryptography.X509Certificates.X509Certificate2, byte[], byte[]>? sign = null,
-            System.Func<DateTimeOffset>? clock = null,
-            System.Action<Storage.AgentSettings>? save = null)
+        public JobProcessor(AgentApiClient api, AgentSettings settings, IUserInteraction ui,
+            Func<IReadOnlyList<CertificateChoice>>? certificates = null,
+            Func<X509Certificate2, byte[], byte[]>? sign = null,
+            Func<DateTimeOffset>? clock = null,
+            Action<AgentSettings>? save = null)
         {
             _api = api;
             _settings = settings;
             _ui = ui;
             // The defaults read the current user certificate store, sign with the smart card and
             // use UTC; tests can inject replacements.
-            _certificates = certificates ?? (() => Signing.CertificateCatalog.FromUserStore());
-            _sign = sign ?? Signing.HashSigner.SignSha256Pkcs1;
+            _certificates = certificates ?? (() => CertificateCatalog.FromUserStore());
+            _sign = sign ?? HashSigner.SignSha256Pkcs1;
             _clock = clock ?? (() => DateTimeOffset.UtcNow);
             // When no save callback is given, the remembered thumbprint stays in memory only.
             _save = save;
@@ -229,7 +235,7 @@ namespace PelveTec.Core.Runner
             {
                 // The exact UTF-8 bytes of the server text are both hashed and signed; converting
                 // them in any other way would break the hash match.
-                var bytes = System.Text.Encoding.UTF8.GetBytes(item.SignedInfoC14n);
+                var bytes = Encoding.UTF8.GetBytes(item.SignedInfoC14n);
 
                 // Any mismatch aborts the whole job, even if earlier items were already signed,
                 // and no signatures are sent.
@@ -250,12 +256,12 @@ namespace PelveTec.Core.Runner
                         SignatureValue = Convert.ToBase64String(signature),
                     });
                 }
-                catch (Signing.SigningCancelledException)
+                catch (SigningCancelledException)
                 {
                     await TryFailAsync(job.Id, FailCodes.UserCancelled);
                     return JobOutcome.Cancelled;
                 }
-                catch (Signing.SigningFailedException ex)
+                catch (SigningFailedException ex)
                 {
                     _ui.ShowError("Podpis nie powiódł się", ex.Message);
                     await TryFailAsync(job.Id, FailCodes.PinFailed, ex.Message);
@@ -287,7 +293,7 @@ namespace PelveTec.Core.Runner
 
         private static bool ShaMatches(byte[] bytes, string expectedBase64)
         {
-            using var sha = System.Security.Cryptography.SHA256.Create();
+            using var sha = SHA256.Create();
             // Plain comparison of the Base64 strings; a hex-encoded or differently padded server
             // value would never match.
             return Convert.ToBase64String(sha.ComputeHash(bytes)) == expectedBase64;
