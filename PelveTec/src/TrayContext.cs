@@ -14,11 +14,11 @@ namespace PelveTec;
 /// <summary>Ikona w zasobniku: menu, menu szybkiego dostępu w Welvefen, start agenta.</summary>
 public sealed class TrayContext : ApplicationContext
 {
+    private readonly SettingsStore _store;
     /// <summary>
     /// Snapshot of the saved settings. PairForm writes through the store, so after a successful
     /// pairing this field is reloaded rather than edited in place.
     /// </summary>
-    private readonly SettingsStore _store;
     private AgentSettings _settings;
     private readonly SynchronizationContext _ui;
     private CancellationTokenSource? _cts;
